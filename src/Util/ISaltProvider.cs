@@ -1,0 +1,10 @@
+namespace FileAnalysisConnector.Util
+{
+    /// <summary>
+    /// Supplies a salt string to callers.
+    /// </summary>
+    public interface ISaltProvider
+    {
+        string GetSalt();
+    }
+}
