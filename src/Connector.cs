@@ -150,7 +150,7 @@ namespace FileAnalysisConnector
                     processor.ProcessPendingAnalyses(pendingAnalyses, ReportResultToCbEp, CancelPendingAnalysisWithError);
                 }
             }
-            catch (Exception e)
+            catch (System.Exception e)
             {
                 // Swallows every exception so one failed poll does not stop later ticks.
                 Log.Error(err => err($"Exception processing request; trying again in {PollingIntervalSeconds} seconds"), e);

@@ -125,7 +125,7 @@ namespace FileAnalysisConnector.Util
 
             if (!IsBase64String(cipherText))
             {
-                throw new Exception("The cipherText input parameter is not base64 encoded");
+                throw new System.Exception("The cipherText input parameter is not base64 encoded");
             }
 
             string text;

@@ -1,4 +1,4 @@
-using FileAnalysisConnector.Exceptions;
+using FileAnalysisConnector.Exception;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;

@@ -1,4 +1,4 @@
-using FileAnalysisConnector.Exceptions;
+using FileAnalysisConnector.Exception;
 using FileAnalysisConnector.Util;
 using Microsoft.Win32;
 using System.IO;
