@@ -5,6 +5,7 @@ using FileAnalysisConnector.ReportParser;
 using FileAnalysisConnector.Util;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Common.Logging;
 using FileAnalysisConnector.Rest.TIC;
@@ -21,7 +22,7 @@ namespace FileAnalysisConnector
         private readonly IProtectionClient cbProtectionClient;
 
         private readonly UserInfo info;
-        private const int PollingIntervalSeconds = 30;
+        internal const int PollingIntervalSeconds = 30;
 
         private readonly ICollection<IPendingAnalysisProcessor> analysisProcessors;
         private readonly INotificationFactory notificationFactory;
@@ -220,6 +221,11 @@ namespace FileAnalysisConnector
                     CancelPendingAnalysisWithError(analysis, status.Results.AnalysisSummary);
                     Log.Info(i => i($"File analysis for {analysis.Sha256} resulted in an error."));
                     break;
+            }
+
+            if (info.ThreatIntelConfig.ShouldDeleteFileAfterAnalysis && analysis.UploadPath.IsValidFile())
+            {
+                File.Delete(analysis.UploadPath);
             }
         }
     }
