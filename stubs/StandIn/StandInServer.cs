@@ -28,12 +28,12 @@ namespace StandIn
         private readonly string secretKey;
         private readonly string reportsFolder;
         private readonly string installFolder;
-        private readonly Dictionary<string, byte[]> uploads = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         private int nextId = 1;
 
         public List<ConnectorInfo> Connectors { get; } = new List<ConnectorInfo>();
         public List<FileAnalysis> Analyses { get; } = new List<FileAnalysis>();
         public List<Notification> Notifications { get; } = new List<Notification>();
+        public Dictionary<string, byte[]> Uploads { get; } = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
 
         public StandInServer(int port, string serverToken, string accessKey, string secretKey,
             string reportsFolder, string installFolder)
@@ -233,8 +233,8 @@ namespace StandIn
             switch (operation)
             {
                 case "submit":
-                    if (body.Length > 0) uploads[sha256] = body;
-                    return uploads.ContainsKey(sha256)
+                    if (body.Length > 0) Uploads[sha256] = body;
+                    return Uploads.ContainsKey(sha256)
                         ? (200, "{\"status\":\"submitted\"}")
                         : (404, "{\"error\":\"unknown hash; upload the file\"}");
                 case "status":
