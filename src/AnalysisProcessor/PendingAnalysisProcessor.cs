@@ -67,11 +67,14 @@ namespace FileAnalysisConnector.AnalysisProcessor
             catch (RestException ex)
             {
                 Log.Error(e => e($"Error processing analysis for {analysis.Sha256}; Cancelling."), ex);
-                // Result is null when the exception was built without a response, and these lines
-                // then throw.
-                Log.Debug(d => d($"Response URI, status code:  {ex.Result.StatusCode} from {ex.Result.ResponseUri}"));
-                Log.Debug(d => d($"Response headers:  {string.Join("; ", ex.Result.Headers.Select(h => h.ToString()))}"));
-                Log.Debug(d => d($"Response content:  {ex.Result.Content}"));
+                // Result is null when the exception was built without a response; then there is
+                // no response to log.
+                if (ex.Result != null)
+                {
+                    Log.Debug(d => d($"Response URI, status code:  {ex.Result.StatusCode} from {ex.Result.ResponseUri}"));
+                    Log.Debug(d => d($"Response headers:  {string.Join("; ", ex.Result.Headers.Select(h => h.ToString()))}"));
+                    Log.Debug(d => d($"Response content:  {ex.Result.Content}"));
+                }
                 AnalysesInProgress.Remove(analysis.Sha256);
                 onError(analysis, ex.Message);
             }
@@ -80,6 +83,11 @@ namespace FileAnalysisConnector.AnalysisProcessor
                 Log.Error(e => e($"File for {analysis.Sha256} is unsupported; Cancelling."), ex);
                 AnalysesInProgress.Remove(analysis.Sha256);
                 onError(analysis, ex.Message);
+            }
+            catch (System.Exception ex)
+            {
+                // Any other failure leaves the analysis as it was, so the next pass tries it again.
+                Log.Error(e => e($"Error processing analysis for {analysis.Sha256}; trying again next pass."), ex);
             }
         }
 

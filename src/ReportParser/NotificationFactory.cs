@@ -27,13 +27,12 @@ namespace FileAnalysisConnector.ReportParser
                 FileAnalysisId = analysis.Id,
                 Product = Resources.ConnectorName,
             };
-            // Uses the Data of the response directly, so a response without a deserialized report
-            // leaves report null here.
+            // A response without a deserialized report leaves report null here.
             Report report = cbThreatIntelClient.GetReport(analysis.Sha256).Data;
-            notif.ExternalUrl = report.ReportUrl;
-            // A missing status, results or score becomes -1, which WriteScanScore maps to Unknown
-            // and which skips the report parsers.
-            var score = report.Status?.Results?.Score ?? -1;
+            notif.ExternalUrl = report?.ReportUrl;
+            // A missing report, status, results or score becomes -1, which WriteScanScore maps to
+            // Unknown and which skips the report parsers.
+            var score = report?.Status?.Results?.Score ?? -1;
             WriteScanScore(notif, score);
             // Parsers run only when a real score (0 or more) exists, so an unscored report yields
             // a notification with no parsed details.

@@ -19,14 +19,18 @@ namespace FileAnalysisConnector.Util
                 return false;    
             }
 
-            using (var zipFileStream = new FileStream(path, FileMode.Open))
+            using (var zipFileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
-                // Update mode requires the stream to be readable, writable and seekable, so the
-                // file must be opened with write access.
-                using (var archive = new ZipArchive(zipFileStream, ZipArchiveMode.Update))
+                // Read mode leaves the checked file as it is, so read access is enough.
+                using (var archive = new ZipArchive(zipFileStream, ZipArchiveMode.Read))
                 {
-                    // SingleOrDefault throws when the archive holds more than one entry; only an
-                    // empty archive gives null.
+                    if (archive.Entries.Count > 1)
+                    {
+                        message = "The zip archive contained more than one file.";
+                        return false;
+                    }
+
+                    // Only an empty archive gives null.
                     var zipArchiveEntry = archive.Entries.SingleOrDefault();
 
                     if (zipArchiveEntry == null)
@@ -48,8 +52,14 @@ namespace FileAnalysisConnector.Util
                         return true;
                     }
 
-                    using (var entryStream = zipArchiveEntry.Open())
+                    // An entry opened in Read mode can't seek, so its content is read into memory
+                    // first; its size was checked above.
+                    using (var entryStream = new MemoryStream())
                     {
+                        using (var zipEntryStream = zipArchiveEntry.Open())
+                        {
+                            zipEntryStream.CopyTo(entryStream);
+                        }
                         if(!entryStream.IsValidPortableExecutable(out message)) {
                             return false;
                         }
@@ -84,7 +94,7 @@ namespace FileAnalysisConnector.Util
 
                 reader.BaseStream.Seek(0x3C, SeekOrigin.Begin); // get the 4 bytes that points to the address of the PE header
                 var pePositionPointer =
-                    reader.ReadUInt32(); // read 4 bytes, since the 0x3C is storing a 4 byte field value that points to the PE header
+                    (long)reader.ReadUInt32(); // read 4 bytes, since the 0x3C is storing a 4 byte field value that points to the PE header
                 var machineTypePosition =
                     pePositionPointer + 4; // the archType field follows the 4 byte PE signature
                 var characteristicsPosition =

@@ -75,5 +75,24 @@ namespace FileAnalysisConnector.Tests
             Assert.False(Zip(folder, null, null).IsSupported(out message));
             Assert.Equal("The zip archive did not contain a file.", message);
         }
+
+        [Fact]
+        public void IsSupported_ReadsASharedArchiveUnchangedAndRefusesASecondEntry()
+        {
+            var path = Zip(folder, "sample.exe", Executable());
+            var before = File.ReadAllBytes(path);
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.True(path.IsSupported(out _));
+            }
+            Assert.Equal(before, File.ReadAllBytes(path));
+
+            using (var archive = new ZipArchive(File.Open(path, FileMode.Open), ZipArchiveMode.Update))
+            {
+                archive.CreateEntry("sample/");
+            }
+            Assert.False(path.IsSupported(out var message));
+            Assert.Equal("The zip archive contained more than one file.", message);
+        }
     }
 }

@@ -31,6 +31,22 @@ namespace FileAnalysisConnector.Tests
             }
         }
 
+        [Fact]
+        public void CreateNotificationFor_GivesUnknownForAReportThatDoesNotDeserialize()
+        {
+            using (var server = new TestServer())
+            {
+                server.Report("aa11", "{\"reportUrl\":\"http://127.0.0.1/report\",\"results\":\"unavailable\"}");
+                var factory = new NotificationFactory(new RestClientFactory().GetThreatIntelClient(server.Info),
+                    new List<IReportParser> { new CheckpointResultParser() });
+
+                var notification = factory.CreateNotificationFor(new FileAnalysis { Id = 7, Sha256 = "aa11" });
+
+                Assert.Equal((AnalysisResultEnum.Unknown, "unknown_file"), (notification.AnalysisResult.Value, notification.Type));
+                Assert.Null(notification.ExternalUrl);
+            }
+        }
+
         private static CommandBlock Command(string name, string action, string src, string dst) =>
             new CommandBlock { CommandName = name, Action = action, Src = src, Dst = dst };
 
