@@ -27,11 +27,11 @@ namespace FileAnalysisConnector.Util
                 using (var environmentKey
                     = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 {
-                    using (var wow62Key = environmentKey.OpenSubKey(@"SOFTWARE\Wow6432Node\Bit9\Parity Server\7.0"))
+                    using (var wow64Key = environmentKey.OpenSubKey(@"SOFTWARE\Wow6432Node\Bit9\Parity Server\7.0"))
                     {
                         using (var regularKey = environmentKey.OpenSubKey(@"SOFTWARE\Bit9\Parity Server\7.0"))
                         {
-                            using (var deprecatedWow62Key =
+                            using (var deprecatedWow64Key =
                                 environmentKey.OpenSubKey(@"SOFTWARE\Wow6432Node\Bit9\Parity Server"))
                             {
                                 using (var deprecatedRegularKey =
@@ -41,13 +41,13 @@ namespace FileAnalysisConnector.Util
                                     // before unversioned, and the flag is cleared only on falling
                                     // through to the regular keys.
                                     isWowRedirect = true;
-                                    installPath = wow62Key?.GetValue("InstallPath", null)?.ToString();
+                                    installPath = wow64Key?.GetValue("InstallPath", null)?.ToString();
                                     if (installPath != null)
                                     {
                                         return Path.GetDirectoryName(installPath);
                                     }
 
-                                    installPath = deprecatedWow62Key?.GetValue("InstallPath", null)?.ToString();
+                                    installPath = deprecatedWow64Key?.GetValue("InstallPath", null)?.ToString();
                                     if (installPath != null)
                                     {
                                         return Path.GetDirectoryName(installPath);
