@@ -112,9 +112,8 @@ namespace FileAnalysisConnector.Rest
         {
             // Codes the request lists as expected are returned to the caller even when they are
             // 4xx or 5xx, so callers can branch on them instead of catching.
-            if (result.Request is IRestRequestForStatusCodes &&
-                ((IRestRequestForStatusCodes)result.Request)
-                    .ExpectedStatusCodes.Contains(result.StatusCode))
+            if (result.Request is IRestRequestForStatusCodes request &&
+                request.ExpectedStatusCodes.Contains(result.StatusCode))
             {
                 // Don't throw any exception here, as the caller has indicated that this code is to be expected.
                 return;

@@ -35,7 +35,7 @@ namespace FileAnalysisConnector.Util
 
                     if (zipArchiveEntry == null)
                     {
-                        message = $"The zip archive did not contain a file.";
+                        message = "The zip archive did not contain a file.";
                         return false;
                     }
 
@@ -104,7 +104,7 @@ namespace FileAnalysisConnector.Util
                 
                 // Requires 69 bytes past the magic number; e.g. a pointer of 0x80 puts the magic
                 // at 0x9A, so the file must be at least 0xDF bytes long.
-                if ((long)(magicNumberPosition + 69) > fileStream.Length)
+                if (magicNumberPosition + 69 > fileStream.Length)
                 {
                     message = "The file has invalid PE headers.";
                     return false; // it is not a PE file since there would not be enough space in the file to get the versionInfo

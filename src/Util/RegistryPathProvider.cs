@@ -74,7 +74,7 @@ namespace FileAnalysisConnector.Util
 
         public string CbConnectorPath => Path.Combine(CbBasePath, "Integrations", Resources.ConnectorFolderName);
 
-        public string CbConnectorConfigFilePath => Path.Combine(CbConnectorPath, "user.json");
+        public string CbConnectorConfigFilePath => Path.Combine(CbConnectorPath, Constants.CbtiConfig);
 
         /// <summary>
         /// Depends on isWowRedirect from the last CbBasePath read; a new instance has already read
@@ -87,6 +87,6 @@ namespace FileAnalysisConnector.Util
             Resources.PreviousConnectorFolderName);
 
         public string PreviousCbConnectorConfigFilePath => Path.Combine(PreviousCbConnectorPath,
-            "user.json");
+            Constants.CbtiConfig);
     }
 }

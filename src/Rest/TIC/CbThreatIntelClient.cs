@@ -18,8 +18,7 @@ namespace FileAnalysisConnector.Rest.TIC
         public CbThreatIntelClient(ThreatIntelConfig config)
         {
             Config = config;
-            var uri = config.CloudUri;
-            Client = new RestClient(uri);
+            Client = new RestClient(config.CloudUri);
             // The headers and the apiVersion segment are attached to the client, so every request
             // built later picks them up.
             AddDefaultParameters(Client);
